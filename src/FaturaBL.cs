@@ -260,6 +260,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                             g.Key.BIRIM_UCRET,
                             g.Key.KDV,
                             g.Key.PARA_CINSI,
+                            g.First().PARA_CINSI_ID,
                             g.Key.MUHASEBE_HESAP_KODU,
                             TOPLAM_MIKTAR = g.Sum(p => p.MIKTAR),
                             TOPLAM_TUTAR = g.Sum(p => p.TUTAR)
@@ -267,14 +268,13 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                         foreach(var ic in gruped)
                         {
-                            // PARA_CINSI_ID is not in the grouping key and is not copied here, so
-                            // merged lines keep the default value of that property.
                             list.Add(new COMPLEX_FATURA_KALEMLER
                             {
                                 ACIKLAMA = ic.ACIKLAMA,
                                 BIRIM_UCRET = Math.Round(ic.BIRIM_UCRET,2),
                                 KDV = ic.KDV,
                                 PARA_CINSI = ic.PARA_CINSI,
+                                PARA_CINSI_ID = ic.PARA_CINSI_ID,
                                 MIKTAR = ic.TOPLAM_MIKTAR,
                                 TUTAR = Math.Round(ic.TOPLAM_TUTAR,2),
                                 MUHASEBE_HESAP_KODU = ic.MUHASEBE_HESAP_KODU
