@@ -568,13 +568,12 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
         /// <summary>
         /// ISO-style week number: weeks start on Monday, and week 1 is the first week with at least
-        /// four days in the new year. For example, 2021-01-01 (a Friday) falls in the last week of
-        /// the previous year, and the current culture's calendar decides what number that gets.
+        /// four days in the new year. For example, 2021-01-01 (a Friday) falls in week 53 of 2020,
+        /// and 2024-12-30 (a Monday) in week 1 of 2025.
         /// </summary>
         private int yilinHaftasiniBul(DateTime d)
         {
-            System.Globalization.CultureInfo cul = System.Globalization.CultureInfo.CurrentCulture;
-            int weekNum = cul.Calendar.GetWeekOfYear(d, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+            int weekNum = System.Globalization.ISOWeek.GetWeekOfYear(d);
             return weekNum;
         }
 
@@ -595,7 +594,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                 double tutar = 0, kdv_tutar = 0, k_tutar = 0, toplam_tutar = 0, birim_ucret = 0;
                 double alici_miktar = 0;
                 object aliciYuklemeToplamMiktarlar = Db.ExecuteScaler("SELECT SUM(SAL.YUKLEME_MIKTAR) FROM SIPARIS_ALICI AS SAL WHERE SAL.SIPARIS_ID = @SIPARIS_ID AND SAL.IPTAL_TARIHI IS NULL", new CreaParameter("SIPARIS_ID", siparisID));
-                double aliciToplamMiktar = (double)aliciYuklemeToplamMiktarlar;
+                double aliciToplamMiktar = aliciYuklemeToplamMiktarlar == DBNull.Value ? 0 : (double)aliciYuklemeToplamMiktarlar;
                 object aliciSayisi = Db.ExecuteScaler("SELECT COUNT(1) FROM SIPARIS_ALT AS SIPA WHERE SIPA.SIPARIS_ID = @SIPARIS_ID \r\n                    AND SIPA.IPTAL_TARIHI IS NULL", new CreaParameter("SIPARIS_ID", siparisID));
                 // The load counts as combined when the order has more than one active sub-order;
                 // this changes how the minimum quantity is billed.
@@ -745,7 +744,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                                                 idParam, tutarParam, birimUcretParam, miktarParam);
 
                     toplam_tutar += tutar;
-                    kdv_tutar = (kdv_tutar + a.KDV) == 0 ? 0 : (toplam_tutar * a.KDV) / 100;
+                    kdv_tutar += (tutar * a.KDV) / 100;
                     // tutar is reset so the next sub-line starts from zero, because the MIKTAR
                     // branches add to it.
                     tutar = 0;
@@ -918,6 +917,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
             }
             catch (Exception ex)
             {
+                Db.CloseConnection();
                 throw CreateException(ex, EHataTipi.Goster, "Fatura listesi gönderilemedi !!!", true);
             }
         }
@@ -987,6 +987,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
             }
             catch (Exception)
             {
+                Db.CloseConnection();
                 throw;
             }
         }
