@@ -224,7 +224,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                     else if (siparisListesi[0].GRUP_TURU == 2) // GRUP TURÜ GROUP ORDER ise
                     {
                         // her bir sipariş için ayrı ayrı can ücretlerini eklet
-                        var icales = new List<COMPLEX_FATURA_KALEMLER>();
+                        var siparisKalemleri = new List<COMPLEX_FATURA_KALEMLER>();
                         for (int i = 0; i < siparisListesi.Length; i++)
                         {
                             CUSTOM_FATURA_ALT_LIST[] altlari = GetSatisFaturaAltList((int)siparisListesi[i].ID);
@@ -245,7 +245,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                                     row.TUTAR = Math.Round((double)altlari[j].FATURA_TUTAR, 2);
                                     row.MUHASEBE_HESAP_KODU = (int)altlari[j].HESAP_KODU_ID;
 
-                                    icales.Add(row);
+                                    siparisKalemleri.Add(row);
                                 }
                             }
                         }
@@ -253,7 +253,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                         // VAT, currency name and account code all match. Quantities and amounts
                         // are then added up. For example, two lines of 3 x 50 and 2 x 50 become
                         // one line of 5 x 50 with an amount of 250.
-                        var gruped = icales.GroupBy(s => new { s.ACIKLAMA, s.BIRIM_UCRET, s.KDV, s.PARA_CINSI, s.MUHASEBE_HESAP_KODU })
+                        var gruped = siparisKalemleri.GroupBy(s => new { s.ACIKLAMA, s.BIRIM_UCRET, s.KDV, s.PARA_CINSI, s.MUHASEBE_HESAP_KODU })
                         .Select(g => new
                         {
                             g.Key.ACIKLAMA,
@@ -411,8 +411,8 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                 //03
 
-                CUSTOM_FATURA_LIST[] grelist = GetSatisFaturaSiparislerList(data);
-                for (int i = 0; i < grelist.Length; i++)
+                CUSTOM_FATURA_LIST[] siparisListesi = GetSatisFaturaSiparislerList(data);
+                for (int i = 0; i < siparisListesi.Length; i++)
                 {
                     CreaParameter faturaGrupTarih = new CreaParameter("@FATURA_TARIH", data.FATURA_TARIHI);
                     CreaParameter faturaGrupSeri = new CreaParameter("@FATURA_SERI", data.FATURA_SERI);
@@ -423,7 +423,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                     CreaParameter faturaGrupEuroKur = new CreaParameter("@KUR_EURO", data.KUR_EURO);
                     CreaParameter faturaGrupAciklama = new CreaParameter("@ACIKLAMA", data.FATURA_ACIKLAMA);
                     CreaParameter faturaGrupSatisFaturaSonId = new CreaParameter("@SATIS_FATURA_SON_ID", (int)paramSatisFaturaSonId.Value);
-                    CreaParameter satisFaturaKayitId = new CreaParameter("P_ID", grelist[i].ID);
+                    CreaParameter satisFaturaKayitId = new CreaParameter("P_ID", siparisListesi[i].ID);
 
                     var query = "update SATIS_FATURA set FATURA_TARIH=@FATURA_TARIH, FATURA_SERI=@FATURA_SERI, FATURA_SIRA=@FATURA_SIRA,KUR_USD=@KUR_USD, KUR_EURO=@KUR_EURO, ACIKLAMA=@ACIKLAMA, SATIS_FATURA_SON_ID=@SATIS_FATURA_SON_ID WHERE ID = @P_ID"; ;
 
@@ -770,9 +770,9 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         {
             try
             {
-                CreaParameter dilParam = new CreaParameter("LS_FIRMA_ID", LsSession.LS_FIRMA_ID);
+                CreaParameter lsFirmaIdParam = new CreaParameter("LS_FIRMA_ID", LsSession.LS_FIRMA_ID);
 
-                System.Data.Common.DbDataReader registry = Db.GetDataReader(string.Format(@"select ID, SIPARIS_ID, dbo.fnFirmaAdiBul(CARI_HESAP) as CARI_HESAP, FATURA_PARA_CINSI,
+                System.Data.Common.DbDataReader reader = Db.GetDataReader(string.Format(@"select ID, SIPARIS_ID, dbo.fnFirmaAdiBul(CARI_HESAP) as CARI_HESAP, FATURA_PARA_CINSI,
                                                                 dbo.fnKaliteDokumanAdiBulID(DOKUMAN_ID) as DOKUMAN, DOKUMAN_ID, 
                                                                 case when dbo.fnSatisFaturaGrup(FATURA_GRUP_ID) = 'ORDER' then 'Sipariş Order: ' + CONVERT(NVARCHAR(50) ,ISNULL(dbo.fnSiparisOrder(SIPARIS_ID),0)) else dbo.fnSatisFaturaGrup(FATURA_GRUP_ID) end as FATURA_GRUP, FATURA_TARIH,
                                                                 FATURA_SERI, FATURA_SIRA, KUR_USD, KUR_EURO, ACIKLAMA, TUTAR, KDV_TOPLAM, GENEL_TOPLAM, dbo.fnSatisFaturaYaziylaDil(SATIS_FATURA_KAYIT_ID) as YAZIYLA_DIL, 
@@ -786,49 +786,49 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                                                                 from SATIS_FATURA  
                                                                 where LS_FIRMA_ID=@LS_FIRMA_ID  AND IPTAL_TARIHI IS NULL {0} {1} {2}",
                                         satisfaturaId.HasValue ? "AND ID=" + satisfaturaId.ToString() : "", satisFaturaSonId.HasValue ? "and SATIS_FATURA_SON_ID = " + satisFaturaSonId.ToString() : "", siparisId.HasValue ? "and SIPARIS_ID = " + siparisId.ToString() : ""
-                                        ), dilParam);
+                                        ), lsFirmaIdParam);
 
                 List<Ixdetec.Server.DataClasses.Complex.satisFaturaDB> list = new List<Ixdetec.Server.DataClasses.Complex.satisFaturaDB>();
 
-                while (registry.Read())
+                while (reader.Read())
                 {
                     Ixdetec.Server.DataClasses.Complex.satisFaturaDB obj = new Ixdetec.Server.DataClasses.Complex.satisFaturaDB();
 
-                    obj.ID = (int)registry["ID"];
-                    obj.SIPARIS = (int)registry["SIPARIS_ID"];
-                    obj.SIPARIS_ALT_ID = (int)registry["SIPARIS_ALT_ID"];
-                    obj.CARI_HESAP = registry["CARI_HESAP"] == DBNull.Value ? "" : (string)registry["CARI_HESAP"];
-                    obj.PARA_CINSI = registry["FATURA_PARA_CINSI"] == DBNull.Value ? "" : (int)registry["FATURA_PARA_CINSI"] == 1 ? "TL" : ((int)registry["FATURA_PARA_CINSI"] == 2 ? "USD" : ((int)registry["FATURA_PARA_CINSI"] == 3 ? "EURO" : ""));
-                    obj.DOKUMAN = registry["DOKUMAN"] == DBNull.Value ? "" : (string)registry["DOKUMAN"];
-                    obj.DOKUMAN_ID = (int)registry["DOKUMAN_ID"];
-                    obj.YAZIYLA_DIL = registry["YAZIYLA_DIL"] == DBNull.Value ? "" : (string)registry["YAZIYLA_DIL"];
-                    obj.FATURA_GRUP = registry["FATURA_GRUP"] == DBNull.Value ? "" : (string)registry["FATURA_GRUP"];
-                    obj.FATURA_TARIH = registry["FATURA_TARIH"] == DBNull.Value ? Convert.ToDateTime("9999-01-01") : (DateTime)registry["FATURA_TARIH"];
-                    obj.SERI = registry["FATURA_SERI"] == DBNull.Value ? "" : (string)registry["FATURA_SERI"];
-                    obj.SIRA = registry["FATURA_SIRA"] == DBNull.Value ? "" : (string)registry["FATURA_SIRA"];
-                    obj.KUR_USD = registry["KUR_USD"] == DBNull.Value ? 0 : (double)registry["KUR_USD"];
-                    obj.KUR_EURO = registry["KUR_EURO"] == DBNull.Value ? 0 : (double)registry["KUR_EURO"];
-                    obj.ACIKLAMA = registry["ACIKLAMA"] == DBNull.Value ? "" : (string)registry["ACIKLAMA"];
-                    obj.TUTAR = registry["TUTAR"] == DBNull.Value ? 0 : (double)registry["TUTAR"];
-                    obj.KDV_TOPLAM = registry["KDV_TOPLAM"] == DBNull.Value ? 0 : (double)registry["KDV_TOPLAM"];
-                    obj.GENEL_TOPLAM = registry["GENEL_TOPLAM"] == DBNull.Value ? 0 : (double)registry["GENEL_TOPLAM"];
-                    obj.FATURA_UNVAN = registry["FATURA_UNVAN"] == DBNull.Value ? "" : (string)registry["FATURA_UNVAN"];
-                    obj.FATURA_VERGI_DAIRE = registry["FATURA_VERGI_DAIRE"] == DBNull.Value ? "" : (string)registry["FATURA_VERGI_DAIRE"];
-                    obj.FATURA_VERGI_NO = registry["FATURA_VERGI_NO"] == DBNull.Value ? "" : (string)registry["FATURA_VERGI_NO"];
-                    obj.FATURA_ADRES = registry["FATURA_ADRES"] == DBNull.Value ? "" : (string)registry["FATURA_ADRES"];
-                    obj.FATURA_KAYIT_ID = registry["SATIS_FATURA_KAYIT_ID"] == DBNull.Value ? 0 : (int)registry["SATIS_FATURA_KAYIT_ID"];
-                    obj.YUKLEME = registry["YUKLEME"] == DBNull.Value ? 0 : (int)registry["YUKLEME"];
-                    obj.TAHLIYE = registry["TAHLIYE"] == DBNull.Value ? 0 : (int)registry["TAHLIYE"];
-                    obj.SATIS_FATURA_SON_ID = registry["SATIS_FATURA_SON_ID"] == DBNull.Value ? 0 : (int)registry["SATIS_FATURA_SON_ID"];
-                    obj.CARI_HESAP_TURU = registry["CARI_HESAP_TURU"] == DBNull.Value ? 0 : (int)registry["CARI_HESAP_TURU"];
-                    obj.GRUP_TURU = registry["GRUP_TURU"] == DBNull.Value ? 0 : (int)registry["GRUP_TURU"];
-                    obj.FATURA_TUR = registry["FATURA_TUR"] == DBNull.Value ? 0 : (int)registry["FATURA_TUR"];
-                    obj.FATURA_TUR_ADI = registry["FATURA_TUR_ADI"] == DBNull.Value ? "" : (string)registry["FATURA_TUR_ADI"];
-                    obj.cariHesapId = registry["CARI_HESAP_ID"] == DBNull.Value ? 0 : (int)registry["CARI_HESAP_ID"];
-                    obj.grupId = registry["FATURA_GRUP_ID"] == DBNull.Value ? 0 : (int)registry["FATURA_GRUP_ID"];
-                    obj.paraBirimiId = registry["FATURA_PARA_CINSI"] == DBNull.Value ? 0 : (int)registry["FATURA_PARA_CINSI"];
-                    obj.TANKCONTAINER_NO = registry["TANKCONTAINER_NO"] == DBNull.Value ? "" : (string)registry["TANKCONTAINER_NO"];
-                    obj.FATURA_TARIHI_SECENEK = registry["FATURA_TARIH_SECENEK"] == DBNull.Value ? "" : (string)registry["FATURA_TARIH_SECENEK"];
+                    obj.ID = (int)reader["ID"];
+                    obj.SIPARIS = (int)reader["SIPARIS_ID"];
+                    obj.SIPARIS_ALT_ID = (int)reader["SIPARIS_ALT_ID"];
+                    obj.CARI_HESAP = reader["CARI_HESAP"] == DBNull.Value ? "" : (string)reader["CARI_HESAP"];
+                    obj.PARA_CINSI = reader["FATURA_PARA_CINSI"] == DBNull.Value ? "" : (int)reader["FATURA_PARA_CINSI"] == 1 ? "TL" : ((int)reader["FATURA_PARA_CINSI"] == 2 ? "USD" : ((int)reader["FATURA_PARA_CINSI"] == 3 ? "EURO" : ""));
+                    obj.DOKUMAN = reader["DOKUMAN"] == DBNull.Value ? "" : (string)reader["DOKUMAN"];
+                    obj.DOKUMAN_ID = (int)reader["DOKUMAN_ID"];
+                    obj.YAZIYLA_DIL = reader["YAZIYLA_DIL"] == DBNull.Value ? "" : (string)reader["YAZIYLA_DIL"];
+                    obj.FATURA_GRUP = reader["FATURA_GRUP"] == DBNull.Value ? "" : (string)reader["FATURA_GRUP"];
+                    obj.FATURA_TARIH = reader["FATURA_TARIH"] == DBNull.Value ? Convert.ToDateTime("9999-01-01") : (DateTime)reader["FATURA_TARIH"];
+                    obj.SERI = reader["FATURA_SERI"] == DBNull.Value ? "" : (string)reader["FATURA_SERI"];
+                    obj.SIRA = reader["FATURA_SIRA"] == DBNull.Value ? "" : (string)reader["FATURA_SIRA"];
+                    obj.KUR_USD = reader["KUR_USD"] == DBNull.Value ? 0 : (double)reader["KUR_USD"];
+                    obj.KUR_EURO = reader["KUR_EURO"] == DBNull.Value ? 0 : (double)reader["KUR_EURO"];
+                    obj.ACIKLAMA = reader["ACIKLAMA"] == DBNull.Value ? "" : (string)reader["ACIKLAMA"];
+                    obj.TUTAR = reader["TUTAR"] == DBNull.Value ? 0 : (double)reader["TUTAR"];
+                    obj.KDV_TOPLAM = reader["KDV_TOPLAM"] == DBNull.Value ? 0 : (double)reader["KDV_TOPLAM"];
+                    obj.GENEL_TOPLAM = reader["GENEL_TOPLAM"] == DBNull.Value ? 0 : (double)reader["GENEL_TOPLAM"];
+                    obj.FATURA_UNVAN = reader["FATURA_UNVAN"] == DBNull.Value ? "" : (string)reader["FATURA_UNVAN"];
+                    obj.FATURA_VERGI_DAIRE = reader["FATURA_VERGI_DAIRE"] == DBNull.Value ? "" : (string)reader["FATURA_VERGI_DAIRE"];
+                    obj.FATURA_VERGI_NO = reader["FATURA_VERGI_NO"] == DBNull.Value ? "" : (string)reader["FATURA_VERGI_NO"];
+                    obj.FATURA_ADRES = reader["FATURA_ADRES"] == DBNull.Value ? "" : (string)reader["FATURA_ADRES"];
+                    obj.FATURA_KAYIT_ID = reader["SATIS_FATURA_KAYIT_ID"] == DBNull.Value ? 0 : (int)reader["SATIS_FATURA_KAYIT_ID"];
+                    obj.YUKLEME = reader["YUKLEME"] == DBNull.Value ? 0 : (int)reader["YUKLEME"];
+                    obj.TAHLIYE = reader["TAHLIYE"] == DBNull.Value ? 0 : (int)reader["TAHLIYE"];
+                    obj.SATIS_FATURA_SON_ID = reader["SATIS_FATURA_SON_ID"] == DBNull.Value ? 0 : (int)reader["SATIS_FATURA_SON_ID"];
+                    obj.CARI_HESAP_TURU = reader["CARI_HESAP_TURU"] == DBNull.Value ? 0 : (int)reader["CARI_HESAP_TURU"];
+                    obj.GRUP_TURU = reader["GRUP_TURU"] == DBNull.Value ? 0 : (int)reader["GRUP_TURU"];
+                    obj.FATURA_TUR = reader["FATURA_TUR"] == DBNull.Value ? 0 : (int)reader["FATURA_TUR"];
+                    obj.FATURA_TUR_ADI = reader["FATURA_TUR_ADI"] == DBNull.Value ? "" : (string)reader["FATURA_TUR_ADI"];
+                    obj.cariHesapId = reader["CARI_HESAP_ID"] == DBNull.Value ? 0 : (int)reader["CARI_HESAP_ID"];
+                    obj.grupId = reader["FATURA_GRUP_ID"] == DBNull.Value ? 0 : (int)reader["FATURA_GRUP_ID"];
+                    obj.paraBirimiId = reader["FATURA_PARA_CINSI"] == DBNull.Value ? 0 : (int)reader["FATURA_PARA_CINSI"];
+                    obj.TANKCONTAINER_NO = reader["TANKCONTAINER_NO"] == DBNull.Value ? "" : (string)reader["TANKCONTAINER_NO"];
+                    obj.FATURA_TARIHI_SECENEK = reader["FATURA_TARIH_SECENEK"] == DBNull.Value ? "" : (string)reader["FATURA_TARIH_SECENEK"];
 
                     //Grup order ise grup kod 0 yapılır.
                     obj.grupKod = obj.FATURA_GRUP == "Yok" ? obj.FATURA_KAYIT_ID : 0;
@@ -839,38 +839,38 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                     // A stored GRUP_TARIHI wins. Otherwise TARIHE_GORE_GRUP decides: 0 means no
                     // date, 1 means the load or unload date as dd.MM.yyyy, and 2 means its week
                     // number. TETIKLEYICI chooses which date is used.
-                    if (registry["GRUP_TARIHI"] == DBNull.Value)
+                    if (reader["GRUP_TARIHI"] == DBNull.Value)
                     {
-                        if ((int)registry["TARIHE_GORE_GRUP"] == 0)
+                        if ((int)reader["TARIHE_GORE_GRUP"] == 0)
                         {
                             obj.grupTarih = "";
                         }
-                        else if ((int)registry["TARIHE_GORE_GRUP"] == 1)
+                        else if ((int)reader["TARIHE_GORE_GRUP"] == 1)
                         {
-                            if ((string)registry["TETIKLEYICI"] == "YUKLEME_MIKTAR")
+                            if ((string)reader["TETIKLEYICI"] == "YUKLEME_MIKTAR")
                             {
-                                obj.grupTarih = registry["YUKLEME_TARIHI"] == DBNull.Value ? "YUKLEME TARIH YOK" : Convert.ToDateTime(registry["YUKLEME_TARIHI"]).ToString("dd.MM.yyyy");
+                                obj.grupTarih = reader["YUKLEME_TARIHI"] == DBNull.Value ? "YUKLEME TARIH YOK" : Convert.ToDateTime(reader["YUKLEME_TARIHI"]).ToString("dd.MM.yyyy");
                             }
-                            else if ((string)registry["TETIKLEYICI"] == "TAHLIYE_MIKTAR")
+                            else if ((string)reader["TETIKLEYICI"] == "TAHLIYE_MIKTAR")
                             {
-                                obj.grupTarih = registry["TAHLIYE_TARIHI"] == DBNull.Value ? "TAHLIYE TARIHI YOK" : Convert.ToDateTime(registry["TAHLIYE_TARIHI"]).ToString("dd.MM.yyyy");
+                                obj.grupTarih = reader["TAHLIYE_TARIHI"] == DBNull.Value ? "TAHLIYE TARIHI YOK" : Convert.ToDateTime(reader["TAHLIYE_TARIHI"]).ToString("dd.MM.yyyy");
                             }
                         }
-                        else if ((int)registry["TARIHE_GORE_GRUP"] == 2)
+                        else if ((int)reader["TARIHE_GORE_GRUP"] == 2)
                         {
-                            if ((string)registry["TETIKLEYICI"] == "YUKLEME_MIKTAR")
+                            if ((string)reader["TETIKLEYICI"] == "YUKLEME_MIKTAR")
                             {
-                                obj.grupTarih = registry["YUKLEME_TARIHI"] == DBNull.Value ? "YUKLEME TARIH YOK" : (yilinHaftasiniBul(Convert.ToDateTime(registry["YUKLEME_TARIHI"]))).ToString();
+                                obj.grupTarih = reader["YUKLEME_TARIHI"] == DBNull.Value ? "YUKLEME TARIH YOK" : (yilinHaftasiniBul(Convert.ToDateTime(reader["YUKLEME_TARIHI"]))).ToString();
                             }
-                            else if ((string)registry["TETIKLEYICI"] == "TAHLIYE_MIKTAR")
+                            else if ((string)reader["TETIKLEYICI"] == "TAHLIYE_MIKTAR")
                             {
-                                obj.grupTarih = registry["TAHLIYE_TARIHI"] == DBNull.Value ? "TAHLIYE TARIHI YOK" : (yilinHaftasiniBul(Convert.ToDateTime(registry["TAHLIYE_TARIHI"]))).ToString();
+                                obj.grupTarih = reader["TAHLIYE_TARIHI"] == DBNull.Value ? "TAHLIYE TARIHI YOK" : (yilinHaftasiniBul(Convert.ToDateTime(reader["TAHLIYE_TARIHI"]))).ToString();
                             }
                         }
                     }
                     else
                     {
-                        obj.grupTarih = (string)registry["GRUP_TARIHI"];
+                        obj.grupTarih = (string)reader["GRUP_TARIHI"];
                     }
 
 
@@ -879,7 +879,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                 // The reader and connection are closed before the loop below, because that loop
                 // issues further queries on the same Db.
-                registry.Close();
+                reader.Close();
                 Db.CloseConnection();
 
                 // Rates are fetched once and shared by every row's recalculation; index 0 is USD
@@ -932,7 +932,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
             {
                 CreaParameter faturaIdParam = new CreaParameter("SATIS_FATURA_ID", satisFaturaID);
 
-                var registry = Db.GetDataReader(string.Format(@"
+                var reader = Db.GetDataReader(string.Format(@"
                     select ID, SABLON_ADI, FATURA_ACIKLAMA, UCRETLENDIRMA, KDV, PARA_CINSI, FATURA_TUTAR, dbo.fnSatisFaturaSablonCarpan(CARPAN) as CARPAN, 
                     CARPAN_ALT_MIKTAR, CARPAN_TOLERANS, dbo.fnMuhasebeHesapKoduBul(HESAP_KODU) as HESAP_KODU, YUK_MIKTAR, EKIPMAN_ISTIAP_HADDI, 
                     PARSIYEL_ALICI_SAYI, PARSIYEL_TUTAR, CARPAN as carpanId, CARPAN_YUZDE, SABLON_ID, 
@@ -946,41 +946,41 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                 List<Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB> list = new List<Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB>();
 
-                while (registry.Read())
+                while (reader.Read())
                 {
                     Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB obj = new Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB();
 
-                    obj.SABLON_ADI = registry["SABLON_ADI"] == DBNull.Value ? "" : (string)registry["SABLON_ADI"];
-                    obj.SABLON_ID = registry["SABLON_ID"] == DBNull.Value ? 0 : (int)registry["SABLON_ID"];
-                    obj.FATURA_ACIKLAMA = registry["FATURA_ACIKLAMA"] == DBNull.Value ? "" : (string)registry["FATURA_ACIKLAMA"];
+                    obj.SABLON_ADI = reader["SABLON_ADI"] == DBNull.Value ? "" : (string)reader["SABLON_ADI"];
+                    obj.SABLON_ID = reader["SABLON_ID"] == DBNull.Value ? 0 : (int)reader["SABLON_ID"];
+                    obj.FATURA_ACIKLAMA = reader["FATURA_ACIKLAMA"] == DBNull.Value ? "" : (string)reader["FATURA_ACIKLAMA"];
                     // UCRETLENDIRMA is cast without a null check, so a null charge throws.
-                    obj.UCRETLENDIRME = (double)registry["UCRETLENDIRMA"];
-                    obj.KDV = registry["KDV"] == DBNull.Value ? 0 : (int)registry["KDV"];
-                    obj.FATURA_TUTAR = registry["FATURA_TUTAR"] == DBNull.Value ? 0 : (double)registry["FATURA_TUTAR"];
-                    obj.PARA_CINSI = registry["PARA_CINSI"] == DBNull.Value ? "" : (int)registry["PARA_CINSI"] == 1 ? "TL" : ((int)registry["PARA_CINSI"] == 2 ? "USD" : ((int)registry["PARA_CINSI"] == 3 ? "EURO" : ""));
-                    obj.CARPAN = registry["CARPAN"] == DBNull.Value ? "" : (string)registry["CARPAN"];
-                    obj.CARPAN_ALT_MIKTAR = registry["CARPAN_ALT_MIKTAR"] == DBNull.Value ? 0 : (double)registry["CARPAN_ALT_MIKTAR"];
-                    obj.CARPAN_TOLERANS = registry["CARPAN_TOLERANS"] == DBNull.Value ? 0 : (double)registry["CARPAN_TOLERANS"];
-                    obj.CARPAN_YUZDE = registry["CARPAN_YUZDE"] == DBNull.Value ? 0 : (double)registry["CARPAN_YUZDE"];
-                    obj.MUHASEBE_HESAP_KODU = registry["HESAP_KODU"] == DBNull.Value ? "" : (string)registry["HESAP_KODU"];
-                    obj.YUK_MIKTAR = registry["YUK_MIKTAR"] == DBNull.Value ? 0 : (double)registry["YUK_MIKTAR"];
-                    obj.EKIPMAN_ISTIAP_HADDI = registry["EKIPMAN_ISTIAP_HADDI"] == DBNull.Value ? 0 : (int)registry["EKIPMAN_ISTIAP_HADDI"];
-                    obj.PARSIYEL_ALICI_SAYI = registry["PARSIYEL_ALICI_SAYI"] == DBNull.Value ? 0 : (int)registry["PARSIYEL_ALICI_SAYI"];
-                    obj.PARSIYEL_TUTAR = registry["PARSIYEL_TUTAR"] == DBNull.Value ? 0 : (double)registry["PARSIYEL_TUTAR"];
-                    obj.FATURA_BIRIM_UCRET = registry["FATURA_BIRIM_UCRET"] == DBNull.Value ? 0 : (double)registry["FATURA_BIRIM_UCRET"];
-                    obj.FATURA_MIKTAR = registry["FATURA_MIKTAR"] == DBNull.Value ? 0 : (double)registry["FATURA_MIKTAR"];
-                    obj.hesapKoduId = registry["HESAP_KODU_ID"] == DBNull.Value ? 0 : (int)registry["HESAP_KODU_ID"];
-                    obj.CARPAN_ALT_SIPARIS = registry["CARPAN_ALT_SIPARIS"] == DBNull.Value ? "" : (string)registry["CARPAN_ALT_SIPARIS"];
-                    obj.BIRIM_UCRET = registry["BIRIM_UCRET"] == DBNull.Value ? 0 : (double)registry["BIRIM_UCRET"];
-                    obj.BIRIM_UCRET_KUR = registry["BIRIM_UCRET_KUR"] == DBNull.Value ? 0 : (int)registry["BIRIM_UCRET_KUR"];
-                    obj.id = (int)registry["ID"];
-                    obj.carpanId = registry["carpanId"] == DBNull.Value ? 0 : (int)registry["carpanId"];
-                    obj.paraBirimiId = registry["PARA_CINSI"] == DBNull.Value ? 0 : (int)registry["PARA_CINSI"];
+                    obj.UCRETLENDIRME = (double)reader["UCRETLENDIRMA"];
+                    obj.KDV = reader["KDV"] == DBNull.Value ? 0 : (int)reader["KDV"];
+                    obj.FATURA_TUTAR = reader["FATURA_TUTAR"] == DBNull.Value ? 0 : (double)reader["FATURA_TUTAR"];
+                    obj.PARA_CINSI = reader["PARA_CINSI"] == DBNull.Value ? "" : (int)reader["PARA_CINSI"] == 1 ? "TL" : ((int)reader["PARA_CINSI"] == 2 ? "USD" : ((int)reader["PARA_CINSI"] == 3 ? "EURO" : ""));
+                    obj.CARPAN = reader["CARPAN"] == DBNull.Value ? "" : (string)reader["CARPAN"];
+                    obj.CARPAN_ALT_MIKTAR = reader["CARPAN_ALT_MIKTAR"] == DBNull.Value ? 0 : (double)reader["CARPAN_ALT_MIKTAR"];
+                    obj.CARPAN_TOLERANS = reader["CARPAN_TOLERANS"] == DBNull.Value ? 0 : (double)reader["CARPAN_TOLERANS"];
+                    obj.CARPAN_YUZDE = reader["CARPAN_YUZDE"] == DBNull.Value ? 0 : (double)reader["CARPAN_YUZDE"];
+                    obj.MUHASEBE_HESAP_KODU = reader["HESAP_KODU"] == DBNull.Value ? "" : (string)reader["HESAP_KODU"];
+                    obj.YUK_MIKTAR = reader["YUK_MIKTAR"] == DBNull.Value ? 0 : (double)reader["YUK_MIKTAR"];
+                    obj.EKIPMAN_ISTIAP_HADDI = reader["EKIPMAN_ISTIAP_HADDI"] == DBNull.Value ? 0 : (int)reader["EKIPMAN_ISTIAP_HADDI"];
+                    obj.PARSIYEL_ALICI_SAYI = reader["PARSIYEL_ALICI_SAYI"] == DBNull.Value ? 0 : (int)reader["PARSIYEL_ALICI_SAYI"];
+                    obj.PARSIYEL_TUTAR = reader["PARSIYEL_TUTAR"] == DBNull.Value ? 0 : (double)reader["PARSIYEL_TUTAR"];
+                    obj.FATURA_BIRIM_UCRET = reader["FATURA_BIRIM_UCRET"] == DBNull.Value ? 0 : (double)reader["FATURA_BIRIM_UCRET"];
+                    obj.FATURA_MIKTAR = reader["FATURA_MIKTAR"] == DBNull.Value ? 0 : (double)reader["FATURA_MIKTAR"];
+                    obj.hesapKoduId = reader["HESAP_KODU_ID"] == DBNull.Value ? 0 : (int)reader["HESAP_KODU_ID"];
+                    obj.CARPAN_ALT_SIPARIS = reader["CARPAN_ALT_SIPARIS"] == DBNull.Value ? "" : (string)reader["CARPAN_ALT_SIPARIS"];
+                    obj.BIRIM_UCRET = reader["BIRIM_UCRET"] == DBNull.Value ? 0 : (double)reader["BIRIM_UCRET"];
+                    obj.BIRIM_UCRET_KUR = reader["BIRIM_UCRET_KUR"] == DBNull.Value ? 0 : (int)reader["BIRIM_UCRET_KUR"];
+                    obj.id = (int)reader["ID"];
+                    obj.carpanId = reader["carpanId"] == DBNull.Value ? 0 : (int)reader["carpanId"];
+                    obj.paraBirimiId = reader["PARA_CINSI"] == DBNull.Value ? 0 : (int)reader["PARA_CINSI"];
 
                     list.Add(obj);
                 }
 
-                registry.Close();
+                reader.Close();
                 Db.CloseConnection();
 
                 return list.ToArray();

@@ -24,34 +24,34 @@ namespace Ixdetec.Server.BusinessLayer
                 CreaParameter siparisIdParam = new CreaParameter("SIPARIS_ID", filter.SIPARIS_ID);
                 List<SIPARIS_DB> list = new List<SIPARIS_DB>();
 
-                DbDataReader registry = Db.GetDataReader("select SIPARIS_TARIHI from SIPARIS where ID=@SIPARIS_ID" + (filter.IPTAL_DAHIL ? "" : " AND IPTAL_TARIHI IS NULL"), siparisIdParam);
-                while (registry.Read())
+                DbDataReader reader = Db.GetDataReader("select SIPARIS_TARIHI from SIPARIS where ID=@SIPARIS_ID" + (filter.IPTAL_DAHIL ? "" : " AND IPTAL_TARIHI IS NULL"), siparisIdParam);
+                while (reader.Read())
                 {
-                    list.Add(new SIPARIS_DB { SIPARIS_TARIHI = (DateTime)registry["SIPARIS_TARIHI"] });
+                    list.Add(new SIPARIS_DB { SIPARIS_TARIHI = (DateTime)reader["SIPARIS_TARIHI"] });
                 }
-                registry.Close();
+                reader.Close();
 
                 if (filter.DETAY_DAHIL && list.Count > 0)
                 {
                     var alicilar = new List<SIPARIS_ALICI_DB>();
-                    registry = Db.GetDataReader("select YUKLEME_TARIH, TAHLIYE_TARIH from SIPARIS_ALICI where SIPARIS_ID=@SIPARIS_ID AND IPTAL_TARIHI IS NULL order by ID", siparisIdParam);
-                    while (registry.Read())
+                    reader = Db.GetDataReader("select YUKLEME_TARIH, TAHLIYE_TARIH from SIPARIS_ALICI where SIPARIS_ID=@SIPARIS_ID AND IPTAL_TARIHI IS NULL order by ID", siparisIdParam);
+                    while (reader.Read())
                     {
                         alicilar.Add(new SIPARIS_ALICI_DB
                         {
-                            YUKLEME_TARIH = registry["YUKLEME_TARIH"] == DBNull.Value ? (DateTime?)null : (DateTime)registry["YUKLEME_TARIH"],
-                            TAHLIYE_TARIH = registry["TAHLIYE_TARIH"] == DBNull.Value ? (DateTime?)null : (DateTime)registry["TAHLIYE_TARIH"]
+                            YUKLEME_TARIH = reader["YUKLEME_TARIH"] == DBNull.Value ? (DateTime?)null : (DateTime)reader["YUKLEME_TARIH"],
+                            TAHLIYE_TARIH = reader["TAHLIYE_TARIH"] == DBNull.Value ? (DateTime?)null : (DateTime)reader["TAHLIYE_TARIH"]
                         });
                     }
-                    registry.Close();
+                    reader.Close();
 
                     var altlar = new List<SIPARIS_ALT_DB>();
-                    registry = Db.GetDataReader("select TERMINAL_VARIS_TARIHI from SIPARIS_ALT where SIPARIS_ID=@SIPARIS_ID AND IPTAL_TARIHI IS NULL order by ID", siparisIdParam);
-                    while (registry.Read())
+                    reader = Db.GetDataReader("select TERMINAL_VARIS_TARIHI from SIPARIS_ALT where SIPARIS_ID=@SIPARIS_ID AND IPTAL_TARIHI IS NULL order by ID", siparisIdParam);
+                    while (reader.Read())
                     {
-                        altlar.Add(new SIPARIS_ALT_DB { TERMINAL_VARIS_TARIHI = registry["TERMINAL_VARIS_TARIHI"] == DBNull.Value ? (DateTime?)null : (DateTime)registry["TERMINAL_VARIS_TARIHI"] });
+                        altlar.Add(new SIPARIS_ALT_DB { TERMINAL_VARIS_TARIHI = reader["TERMINAL_VARIS_TARIHI"] == DBNull.Value ? (DateTime?)null : (DateTime)reader["TERMINAL_VARIS_TARIHI"] });
                     }
-                    registry.Close();
+                    reader.Close();
 
                     list[0].SiparisAlicilari = alicilar.ToArray();
                     list[0].SiparisAlt = altlar.ToArray();

@@ -43,24 +43,24 @@ namespace MirolorFramework.BLBase
             PropertyInfo[] ozellikler = typeof(T).GetProperties();
             var list = new List<T>();
 
-            DbDataReader registry = Db.GetDataReader(sql, parameters);
+            DbDataReader reader = Db.GetDataReader(sql, parameters);
             try
             {
-                while (registry.Read())
+                while (reader.Read())
                 {
                     T obj = new T();
-                    for (int i = 0; i < registry.FieldCount; i++)
+                    for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        PropertyInfo ozellik = ozellikler.FirstOrDefault(o => string.Equals(o.Name, registry.GetName(i), StringComparison.OrdinalIgnoreCase));
-                        if (ozellik != null && !registry.IsDBNull(i))
-                            ozellik.SetValue(obj, Convert.ChangeType(registry.GetValue(i), Nullable.GetUnderlyingType(ozellik.PropertyType) ?? ozellik.PropertyType, CultureInfo.InvariantCulture));
+                        PropertyInfo ozellik = ozellikler.FirstOrDefault(o => string.Equals(o.Name, reader.GetName(i), StringComparison.OrdinalIgnoreCase));
+                        if (ozellik != null && !reader.IsDBNull(i))
+                            ozellik.SetValue(obj, Convert.ChangeType(reader.GetValue(i), Nullable.GetUnderlyingType(ozellik.PropertyType) ?? ozellik.PropertyType, CultureInfo.InvariantCulture));
                     }
                     list.Add(obj);
                 }
             }
             finally
             {
-                registry.Close();
+                reader.Close();
                 Db.CloseConnection();
             }
             return list.ToArray();
