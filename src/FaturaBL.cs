@@ -7,6 +7,7 @@ using MirolorFramework.IDatabase;
 using Ixdetec.Server.IBusinessLayer.IFaturaSistemi;
 using Ixdetec.Server.DataClasses.FaturaSistemi;
 using Ixdetec.Server.DataClasses;
+using Ixdetec.Server.DataClasses.Complex;
 using Ixdetec.Server.DataClasses.Complex.CS.DB;
 
 namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
@@ -600,7 +601,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                 // this changes how the minimum quantity is billed.
                 Boolean birlesikYuk = (int)aliciSayisi > 1 ? true : false;
 
-                Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB[] altListesi = GetSatisFaturaAltListESKI(satisFaturaID, true);
+                satisFaturaAltDB[] altListesi = GetSatisFaturaAltListESKI(satisFaturaID, true);
 
                 foreach (var a in altListesi)
                 {
@@ -766,7 +767,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         /// the SQL only when a value is given. When requested, the rows can be recalculated and
         /// their sub-lines attached, and each row is enriched with its order's dates.
         /// </summary>
-        private Ixdetec.Server.DataClasses.Complex.satisFaturaDB[] GetSatisFaturaListESKI(int? satisfaturaId, int? satisFaturaSonId, Boolean siparislerOlsunMu, int? siparisId, bool tutar, bool faturaAlt)
+        private satisFaturaDB[] GetSatisFaturaListESKI(int? satisfaturaId, int? satisFaturaSonId, Boolean siparislerOlsunMu, int? siparisId, bool tutar, bool faturaAlt)
         {
             try
             {
@@ -788,11 +789,11 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                                         satisfaturaId.HasValue ? "AND ID=" + satisfaturaId.ToString() : "", satisFaturaSonId.HasValue ? "and SATIS_FATURA_SON_ID = " + satisFaturaSonId.ToString() : "", siparisId.HasValue ? "and SIPARIS_ID = " + siparisId.ToString() : ""
                                         ), lsFirmaIdParam);
 
-                List<Ixdetec.Server.DataClasses.Complex.satisFaturaDB> list = new List<Ixdetec.Server.DataClasses.Complex.satisFaturaDB>();
+                List<satisFaturaDB> list = new List<satisFaturaDB>();
 
                 while (reader.Read())
                 {
-                    Ixdetec.Server.DataClasses.Complex.satisFaturaDB obj = new Ixdetec.Server.DataClasses.Complex.satisFaturaDB();
+                    satisFaturaDB obj = new satisFaturaDB();
 
                     obj.ID = (int)reader["ID"];
                     obj.SIPARIS = (int)reader["SIPARIS_ID"];
@@ -900,14 +901,14 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                     // The first order returned is used, and its first receiver and first sub-order
                     // supply the dates. An order without them throws.
-                    Ixdetec.Server.DataClasses.Complex.CS.DB.SIPARIS_DB siparisInf = new SiparisBL(LsSession).Get_Siparisler(new Ixdetec.Server.DataClasses.Complex.SiparisFilter(d.SIPARIS, false, true)).ToList()[0];
+                    SIPARIS_DB siparisInf = new SiparisBL(LsSession).Get_Siparisler(new SiparisFilter(d.SIPARIS, false, true)).ToList()[0];
 
                     if (siparislerOlsunMu)
                     {
                         d.SIPARIS_DB = siparisInf;
                     }
 
-                    d.SIPARIS_TARIHI = new DateTime?(siparisInf.SIPARIS_TARIHI);
+                    d.SIPARIS_TARIHI = siparisInf.SIPARIS_TARIHI;
                     d.YUKLEME_TARIHI = siparisInf.SiparisAlicilari[0].YUKLEME_TARIH;
                     d.TAHLIYE_TARIHI = siparisInf.SiparisAlicilari[0].TAHLIYE_TARIH;
                     d.TERMINAL_VARIS_TARIHI = siparisInf.SiparisAlt[0].TERMINAL_VARIS_TARIHI;
@@ -944,11 +945,11 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
 
 
-                List<Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB> list = new List<Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB>();
+                List<satisFaturaAltDB> list = new List<satisFaturaAltDB>();
 
                 while (reader.Read())
                 {
-                    Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB obj = new Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB();
+                    satisFaturaAltDB obj = new satisFaturaAltDB();
 
                     obj.SABLON_ADI = reader["SABLON_ADI"] == DBNull.Value ? "" : (string)reader["SABLON_ADI"];
                     obj.SABLON_ID = reader["SABLON_ID"] == DBNull.Value ? 0 : (int)reader["SABLON_ID"];
