@@ -141,13 +141,11 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         {
             try
             {
-                var satisFatura = GetCustomEntities<CUSTOM_FATURA_LIST>
+                return GetCustomEntities<CUSTOM_FATURA_LIST>
                     (
                       new CreaParameter("LS_FIRMA_ID", LsSession.LS_FIRMA_ID)
                     )
                     .Where(x => x.CARI_HESAP_ID == data.CARI_HESAP_ID && x.FATURA_GRUP_ID == data.GRUP_ID && x.GRUP_KODU == data.GRUP_KODU && x.GRUP_TARIHI == data.GRUP_TARIH_HAFTA && data.GRUP_SIPARIS == (data.GRUP_KODU == 0 ? data.GRUP_SIPARIS : x.SIPARIS_ID)).ToArray();
-
-                return satisFatura;
             }
             catch (Exception ex)
             {
@@ -351,10 +349,9 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                 CreaParameter paramKayitKullaniciId = new CreaParameter("@KAYIT_KULLANICI_ID", LsSession.KULLANICI_ID);
                 CreaParameter paramLsFirmaId = new CreaParameter("@LS_FIRMA_ID", LsSession.LS_FIRMA_ID);
 
-                int id = 0;
                 // Output parameter that receives SCOPE_IDENTITY() from the batch below, which is
                 // the new header id.
-                CreaParameter paramSatisFaturaSonId = new CreaParameter("O_ID",id);
+                CreaParameter paramSatisFaturaSonId = new CreaParameter("O_ID", 0);
                 paramSatisFaturaSonId.Direction = System.Data.ParameterDirection.Output;
 
                 //01
@@ -557,9 +554,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
 
                 // Sum over nullable TUTAR skips nulls. The result is null only when there are no
                 // non-null values; in that case the total is 0 rather than an error.
-                double birlesikTotal = toplam == null ? 0 : Math.Round((double)toplam, 2);
-              
-                return birlesikTotal;
+                return toplam == null ? 0 : Math.Round((double)toplam, 2);
             }
             catch (Exception ex)
             {
@@ -574,8 +569,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         /// </summary>
         private int yilinHaftasiniBul(DateTime d)
         {
-            int weekNum = System.Globalization.ISOWeek.GetWeekOfYear(d);
-            return weekNum;
+            return System.Globalization.ISOWeek.GetWeekOfYear(d);
         }
 
         /// <summary>
@@ -927,7 +921,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         /// With ucretlendirme set to true, only sub-lines that have a non-zero charge are returned.
         /// The template's unit price and currency are read along with each line.
         /// </summary>
-        public Ixdetec.Server.DataClasses.Complex.satisFaturaAltDB[] GetSatisFaturaAltListESKI(int satisFaturaID, Boolean ucretlendirme)
+        public satisFaturaAltDB[] GetSatisFaturaAltListESKI(int satisFaturaID, Boolean ucretlendirme)
         {
             try
             {
