@@ -423,7 +423,7 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                     CreaParameter faturaGrupSatisFaturaSonId = new CreaParameter("@SATIS_FATURA_SON_ID", (int)paramSatisFaturaSonId.Value);
                     CreaParameter satisFaturaKayitId = new CreaParameter("P_ID", siparisListesi[i].ID);
 
-                    var query = "update SATIS_FATURA set FATURA_TARIH=@FATURA_TARIH, FATURA_SERI=@FATURA_SERI, FATURA_SIRA=@FATURA_SIRA,KUR_USD=@KUR_USD, KUR_EURO=@KUR_EURO, ACIKLAMA=@ACIKLAMA, SATIS_FATURA_SON_ID=@SATIS_FATURA_SON_ID WHERE ID = @P_ID"; ;
+                    var query = "update SATIS_FATURA set FATURA_TARIH=@FATURA_TARIH, FATURA_SERI=@FATURA_SERI, FATURA_SIRA=@FATURA_SIRA,KUR_USD=@KUR_USD, KUR_EURO=@KUR_EURO, ACIKLAMA=@ACIKLAMA, SATIS_FATURA_SON_ID=@SATIS_FATURA_SON_ID WHERE ID = @P_ID";
 
                     Db.ExecuteNonQuery(query,
                         faturaGrupTarih,
@@ -525,12 +525,6 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
         {
             try
             {
-                CUSTOM_FATURA_LIST[] data1 = GetCustomEntities<CUSTOM_FATURA_LIST>
-                       (
-                         new CreaParameter("LS_FIRMA_ID", LsSession.LS_FIRMA_ID)
-                       )
-                       .Where(x => x.CARI_HESAP_ID == data.CARI_HESAP_ID && x.FATURA_GRUP_ID == data.GRUP_ID && x.GRUP_KODU == data.GRUP_KODU && x.GRUP_TARIHI == data.GRUP_TARIH_HAFTA && data.GRUP_SIPARIS == (data.GRUP_KODU == 0 ? data.GRUP_SIPARIS : x.SIPARIS_ID)).ToArray();
-
                 double[] kurlar = null;
                 // Central bank rates are fetched only when both given rates are 0. If either rate
                 // is set, the pair is used as given, in the order USD, EURO.
@@ -543,14 +537,14 @@ namespace Ixdetec.Server.BusinessLayer.FaturaSistemi
                     kurlar = new double[2] { data.KUR_USD, data.KUR_EURO };
                 }
 
-                CUSTOM_FATURA_LIST[] data2 = GetCustomEntities<CUSTOM_FATURA_LIST>
+                CUSTOM_FATURA_LIST[] siparisListesi = GetCustomEntities<CUSTOM_FATURA_LIST>
                        (
                          new CreaParameter("LS_FIRMA_ID", LsSession.LS_FIRMA_ID)
                        )
                        .Where(x => x.CARI_HESAP_ID == data.CARI_HESAP_ID && x.FATURA_GRUP_ID == data.GRUP_ID && x.GRUP_KODU == data.GRUP_KODU && x.GRUP_TARIHI == data.GRUP_TARIH_HAFTA && data.GRUP_SIPARIS == (data.GRUP_KODU == 0 ? data.GRUP_SIPARIS : x.SIPARIS_ID)).ToArray();
 
 
-                var toplam = data2.Sum(x => x.TUTAR);
+                var toplam = siparisListesi.Sum(x => x.TUTAR);
 
                 // Sum over nullable TUTAR skips nulls. The result is null only when there are no
                 // non-null values; in that case the total is 0 rather than an error.
